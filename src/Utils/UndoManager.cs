@@ -13,7 +13,7 @@ public sealed class UndoManager
 
     private void NotifyChanged() => Changed?.Invoke(this, EventArgs.Empty);
 
-    public void Push(IUndoableAction action, bool executeNow = false)
+    public void Push(IUndoableAction action, bool applyRedo = false)
     {
         // Edits triggered while an undo or redo runs are dropped, so replaying an action never
         // pushes new history or clears redo.
@@ -22,7 +22,7 @@ public sealed class UndoManager
         // Any new edit invalidates the redo branch.
         _redo.Clear();
         // The action is pushed before it runs; if Do throws, it still sits on the undo stack.
-        if (executeNow) ApplyInternal(action, isUndo: false);
+        if (applyRedo) ApplyInternal(action, isUndo: false);
         NotifyChanged();
     }
 

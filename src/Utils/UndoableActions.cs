@@ -9,9 +9,9 @@ public sealed class ActionPair : IUndoableAction
     private readonly Action _do;
     private readonly Action _undo;
 
-    public ActionPair(string label, Action doAction, Action undoAction)
+    public ActionPair(string label, Action redo, Action undo)
     {
-        Label = label; _do = doAction; _undo = undoAction;
+        Label = label; _do = redo; _undo = undo;
     }
 
     public void Do() => _do();
