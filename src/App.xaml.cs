@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Pungent_Palettes
+{
+    public partial class App : Application
+    {
+    }
+}
