@@ -311,10 +311,11 @@ namespace Pungent_Palettes.ViewModels
             }
 
             // This first swatch is added before the collection hooks below, so it has no undo
-            // entry and no snapshot; its property changes are not recorded until it is re-added by
-            // an undo-driven swap.
+            // entry and undo never empties the palette; it is attached so its colour, hex and lock
+            // changes are recorded.
             if (Current.Count == 0)
                 Current.Add(new ColorSwatch { Color = RandomColor(), IsLocked = false });
+            foreach (var s in Current) AttachSwatch(s);
 
             // Handler order matters: sizing and CanDeleteAny update first, then the undo capture
             // runs.
@@ -490,9 +491,9 @@ namespace Pungent_Palettes.ViewModels
             var found = Library.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (found is null) return;
 
-            // Clear raises Reset, which the undo capture does not handle, so the cleared swatches
-            // stay attached and are not undoable.
-            Current.Clear();
+            // The swatches are removed one at a time, so each removal is recorded like the adds
+            // and undoing the load brings the old palette back.
+            while (Current.Count > 0) Current.RemoveAt(Current.Count - 1);
             foreach (var src in found.Swatches)
                 Current.Add(new ColorSwatch { Color = src.Color, IsLocked = src.IsLocked, Name = src.Name });
 
@@ -811,8 +812,13 @@ namespace Pungent_Palettes.ViewModels
             var name = (PaletteName ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(name)) name = $"Pungent N°.{Library.Count + 1}";
 
-            // The saved palette holds the live swatch objects in their current order.
-            var palette = new Palette { Name = name, Swatches = Current.ToList() };
+            // The saved palette holds copies of the swatches in their current order, so later
+            // edits do not alter it.
+            var palette = new Palette
+            {
+                Name = name,
+                Swatches = Current.Select(s => new ColorSwatch { Color = s.Color, IsLocked = s.IsLocked, Name = s.Name }).ToList()
+            };
 
             var existing = Library.FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (existing != null)
