@@ -450,8 +450,8 @@ namespace Pungent_Palettes.ViewModels
         }
 
         /// <summary>
-        /// Replaces any palette with the same name case-insensitively without asking; the swatch
-        /// list is shared with Current's objects, not copied.
+        /// Replaces any palette with the same name case-insensitively without asking; the swatches
+        /// are copied, so later edits do not alter the saved palette.
         /// </summary>
         private void SavePaletteNewName()
         {
@@ -464,7 +464,7 @@ namespace Pungent_Palettes.ViewModels
             Library.Add(new Palette
             {
                 Name = name,
-                Swatches = Current.ToList()
+                Swatches = Current.Select(s => new ColorSwatch { Color = s.Color, IsLocked = s.IsLocked, Name = s.Name }).ToList()
             });
 
             StorageService.SavePalettes(Library);
@@ -714,13 +714,14 @@ namespace Pungent_Palettes.ViewModels
 
         private void Swatch_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            // Changes made by undo/redo must not push new entries, or undoing would refill the
-            // redo history with itself.
-            if (_undoMgr.IsApplying) return;
             if (sender is not ColorSwatch s) return;
             // A swatch with no snapshot is not tracked (already detached), so its changes are
             // ignored.
             if (!_snapshots.TryGetValue(s, out var snap)) return;
+            // Changes made by undo/redo must not push new entries, or undoing would refill the
+            // redo history with itself; the snapshot still follows them, so the next edit diffs
+            // against the restored value.
+            if (_undoMgr.IsApplying) { snap.UpdateFrom(s); return; }
 
             // Color, Hex and HexEditable all map onto one colour change, and the compare against
             // the snapshot means a burst of related notifications yields at most one undo entry.
