@@ -46,6 +46,9 @@ public static class StorageService
         }
         catch
         {
+            // The unreadable file is kept as palettes.json.bak, so the next save does not lose the
+            // palettes it holds.
+            try { File.Copy(FilePath, FilePath + ".bak", overwrite: true); } catch { }
             return new List<Palette>();
         }
     }
@@ -59,7 +62,7 @@ public static class StorageService
         {
             // Accepts any string ColorConverter parses, including named colors and #AARRGGBB; a
             // JSON null becomes opaque black, and an unparseable string throws, which LoadPalettes
-            // turns into an empty list.
+            // turns into an empty list after keeping a copy of the file.
             var col = (Color)ColorConverter.ConvertFromString(reader.GetString() ?? "#000000")!;
             return col;
         }
@@ -69,9 +72,11 @@ public static class StorageService
             Color value,
             JsonSerializerOptions options)
         {
-            // Alpha is dropped: (128,255,0,16) is written as #FF0010 and read back as fully
-            // opaque.
-            writer.WriteStringValue($"#{value.R:X2}{value.G:X2}{value.B:X2}");
+            // Opaque colours are written as #RRGGBB and any other as #AARRGGBB, so alpha survives
+            // a reload.
+            writer.WriteStringValue(value.A == 255
+                ? $"#{value.R:X2}{value.G:X2}{value.B:X2}"
+                : $"#{value.A:X2}{value.R:X2}{value.G:X2}{value.B:X2}");
         }
     }
 }
