@@ -63,8 +63,7 @@ public static class StorageService
             // Accepts any string ColorConverter parses, including named colors and #AARRGGBB; a
             // JSON null becomes opaque black, and an unparseable string throws, which LoadPalettes
             // turns into an empty list after keeping a copy of the file.
-            var col = (Color)ColorConverter.ConvertFromString(reader.GetString() ?? "#000000")!;
-            return col;
+            return (Color)ColorConverter.ConvertFromString(reader.GetString() ?? "#000000")!;
         }
 
         public override void Write(

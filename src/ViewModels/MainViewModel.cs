@@ -405,7 +405,7 @@ namespace Pungent_Palettes.ViewModels
             // palette at entry.
             for (int attempt = 0; attempt < 24; attempt++)
             {
-                var candidate = Pungent_Palettes.Services.PaletteGenerator.GenerateAdditionalAuto(sw.Color, 1, Current.ToList())
+                var candidate = PaletteGenerator.GenerateAdditionalAuto(sw.Color, 1, Current.ToList())
                                             .FirstOrDefault()?.Color ?? baseColor;
                 string hex = $"#{candidate.R:X2}{candidate.G:X2}{candidate.B:X2}";
                 if (!hex.Equals(sw.Hex, StringComparison.OrdinalIgnoreCase) && !existing.Contains(hex))
@@ -417,7 +417,7 @@ namespace Pungent_Palettes.ViewModels
 
             // If no unique candidate appeared, retries once with only this swatch as context; the
             // result may still duplicate another swatch or equal the old colour.
-            newColor ??= Pungent_Palettes.Services.PaletteGenerator.GenerateAdditionalAuto(baseColor, 1, new[] { sw }.ToList())
+            newColor ??= PaletteGenerator.GenerateAdditionalAuto(baseColor, 1, new[] { sw }.ToList())
                             .FirstOrDefault()?.Color ?? baseColor;
 
             // Setting Color goes through the swatch property hook, so this refresh becomes an
@@ -578,13 +578,13 @@ namespace Pungent_Palettes.ViewModels
             if (!IsVertical)
             {
                 // horizontal layout: fit N swatches across width (plus gaps), but must also fit height
-                s = Math.Floor((availableW_forSwatches / n)) - gap;
+                s = Math.Floor(availableW_forSwatches / n) - gap;
                 s = Math.Min(s, availableH - gap); // ensure it fits vertically
             }
             else
             {
                 // vertical layout: fit N swatches down height (plus gaps), but must also fit width
-                s = Math.Floor((availableH / n)) - gap;
+                s = Math.Floor(availableH / n) - gap;
                 s = Math.Min(s, availableW_forSwatches - gap);
             }
 
@@ -660,7 +660,7 @@ namespace Pungent_Palettes.ViewModels
         /// <summary>
         /// Reads keyboard focus, so it reflects the moment of the call only.
         /// </summary>
-        public bool IsTextEditing() => Keyboard.FocusedElement is System.Windows.Controls.Primitives.TextBoxBase;
+        public bool IsTextEditing() => Keyboard.FocusedElement is TextBoxBase;
 
 
         // ---- Mutation capture ----
